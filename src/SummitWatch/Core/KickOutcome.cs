@@ -1,0 +1,10 @@
+namespace SummitWatch.Core
+{
+    public enum KickOutcome : byte
+    {
+        None = 0,
+        Kicked,    // 1
+        Ignored,
+        Unkicked
+    }
+}
