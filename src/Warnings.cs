@@ -52,7 +52,7 @@ namespace SummitWatch
                 if (msg.Length == 0) return;
                 if (!Incoming.Allow(e.Sender, Watch.Now)) return;
 
-                Player p = PhotonNetwork.CurrentRoom != null
+                Photon.Realtime.Player p = PhotonNetwork.CurrentRoom != null
                     ? PhotonNetwork.CurrentRoom.GetPlayer(e.Sender) : null;
                 string who = WarningText.SanitizeName(p != null ? p.NickName : null);
                 ShowInFeed(who, msg);

@@ -749,7 +749,7 @@ namespace SummitWatch
             foreach (PlayerRecord r in Records.Values)
             {
                 ScoreResult s = r.Evaluate(now);
-                if (!r.Trusted && SwConfig.ToastsEnabled.Value && s.Band >= Band.Middle && s.Band > r.LastBand)
+                if (!r.Trusted && SwConfig.ToastsEnabled.Value && s.Band >= Band.Likely && s.Band > r.LastBand)
                 {
                     _toast.Show(s.Confirmed ? r.Name + " CONFIRMED cheating" : $"{r.Name} is {s.Percent}% likely griefing", now);
                     EvidenceLog.Line($"{r.Name} reached {s.Band} ({s.Percent}%)");
@@ -2014,7 +2014,7 @@ namespace SummitWatch
             {
                 if (r.Trusted) continue;
                 ScoreResult s = r.Evaluate(now);
-                if (!s.Confirmed && s.Band < Band.Middle) continue;
+                if (!s.Confirmed && s.Band < Band.Likely) continue;
                 Photon.Realtime.Player p = PhotonNetwork.CurrentRoom?.GetPlayer(r.Actor);
                 if (p == null || p.IsLocal) continue;
                 PhotonNetwork.RemoveRPCs(p);

@@ -13,7 +13,7 @@ namespace SummitWatch.Patches
             try
             {
                 var watch = Watch.Instance;
-                if (watch == null || watch.AllowExplosion(bypassGuard: true))
+                if (watch == null || watch.AllowExplosion(dynamite: true))
                     return true;
 
                 // Do the stick's bookkeeping and free the object.
@@ -35,7 +35,7 @@ namespace SummitWatch.Patches
             try
             {
                 var watch = Watch.Instance;
-                if (watch == null || watch.AllowExplosion())
+                if (watch == null || watch.AllowExplosion(dynamite: false))
                     return true;
 
                 __instance.enabled = false;

@@ -25,7 +25,7 @@ namespace SummitWatch.Patches
             return AccessTools.Method(typeof(PhotonNetwork), "ExecuteRpc");
         }
 
-        static bool Prefix(Hashtable rpcData, Player sender)
+        static bool Prefix(Hashtable rpcData, Photon.Realtime.Player sender)
         {
             try
             {
@@ -80,10 +80,10 @@ namespace SummitWatch.Patches
         static MethodBase TargetMethod()
         {
             return AccessTools.Method(typeof(PhotonNetwork), "NetworkInstantiate",
-                new[] { typeof(Hashtable), typeof(Player) });
+                new[] { typeof(Hashtable), typeof(Photon.Realtime.Player) });
         }
 
-        static void Postfix(Hashtable networkEvent, Player creator, GameObject __result)
+        static void Postfix(Hashtable networkEvent, Photon.Realtime.Player creator, GameObject __result)
         {
             try
             {

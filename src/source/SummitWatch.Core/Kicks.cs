@@ -2,19 +2,6 @@ using System;
 
 namespace SummitWatch.Core
 {
-    // Message kinds of the mod's own protocol.
-    public enum SwKind : byte
-    {
-        ModPresence = 1,
-        KickOn = 2,
-        KickRequest = 3,   // requester -> host
-        KickNotice = 4,    // host -> requester: target + outcome byte
-        TrustList = 5,     // host -> room: roles by stable id, ';'-joined entries
-        ModPing = 6,
-        KickUnkick = 7,    // requester -> host: lift a containment
-        RequestVerdict = 8 // host -> requester
-    }
-
     public sealed class SwMessage
     {
         public readonly SwKind Kind;

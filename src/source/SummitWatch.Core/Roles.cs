@@ -4,7 +4,6 @@ using System.Text;
 
 namespace SummitWatch.Core
 {
-    public enum Role : byte { None = 0, Trusted = 1, Bypass = 2 }
     public static class Roles
     {
         public static string Label(Role r)
