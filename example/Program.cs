@@ -289,13 +289,14 @@ namespace Example
             var voice = new GameObject("Voice");
             voice.transform.SetParent(go.transform);
             voice.AddComponent<Speaker>().RemoteVoice = owner.IsLocal ? null : new RemoteVoiceLink(new VoiceInfo { SamplingRate = 48000, Channels = 1 });
+            _scouts[owner.ActorNumber] = c;
+            if (owner.IsLocal) return c;
             var tag = go.AddComponent<CharacterInteractible>();
             tag.character = c;
             var looked = go.AddComponent<IsLookedAt>();
             looked.characterInteractible = tag;
             looked.mouth = go.AddComponent<AnimatedMouth>();
-            _scouts[owner.ActorNumber] = c;
-            if (!owner.IsLocal) _names.Init(tag, i => looked.index = i);
+            _names.Init(tag, i => looked.index = i);
             return c;
         }
 
