@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.IO;
+using SummitWatch.Core;
+using Xunit;
+
+namespace SummitWatch.Tests
+{
+    // J15: cheat-menu tags and mods seen.
+    public class TagsTests
+    {
+        /// <summary>Runs a script with these settings already in summitwatch.cfg.</summary>
+        internal static Lobby WithConfig(string cfg, string script)
+        {
+            var lobby = new Lobby();
+            Directory.CreateDirectory(Path.Combine(lobby.Dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(lobby.Dir, "BepInEx", "config", "summitwatch.cfg"), cfg);
+            return lobby.Again(script);
+        }
+
+        [Fact]
+        public void OwnTagsAreProofOthersTagsAreNotAndOtherSignalsAreModsThatHoldThePercentUp()
+        {
+            Lobby lobby = WithConfig("[General]\nExtraCheatTags = GhostMenu=Ghost, UserID\n", "tags.txt");
+            string all = lobby.ToString();
+            Assert.True(lobby.Has("log| Bob (actor 2, id 200) [CheatMenu, PROOF] is running the Atlas cheat menu"), all);
+            Assert.True(lobby.Has("log| Dee (actor 4, id 400) [CheatMenu, PROOF] is running the Ghost cheat menu"), all);
+            Assert.True(lobby.Has("log| Cheat menu tag: Bob (actor 2) put the Cherry tag \"CherryOwner\" on Carol: not counted against Carol"), all);
+            Assert.False(lobby.Has("Carol (actor 3, id 300) ["), all);
+            Assert.True(lobby.Has("log| Mods seen: Carol runs an unlisted mod (25% likely a cheat; sent network call \"HudSync\")"), all);
+            Assert.True(lobby.Has("log| Mods seen: Carol runs an unlisted mod (25% likely a cheat; sent player tag \"HudMod\")"), all);
+            Assert.True(lobby.Has("log| Mods seen: Carol runs Cube-X (90% likely a cheat; sent room setting \"CubeX\"); their % can't drop below 90% now"), all);
+            Assert.Equal(3, lobby.Count("log| Mods seen:")); // not UserID, JumpRpc or the unknown room setting Seed
+            int carol = lobby.Lines.IndexOf("gui| button: Carol");
+            Assert.Equal("gui| label: 90%  Very likely", lobby.Lines[carol + 1]);
+            Assert.Contains("gui| label:     Mods (keeps them at 90%+): Cube-X 90%, unlisted mod 25%", lobby.Lines);
+        }
+
+        [Fact]
+        public void ExtraTagsSkipGameKeysAndBlanksAndMatchAfterTheMenusOwnTags()
+        {
+            Dictionary<string, string> extra = CheatTags.ParseExtra(" GhostMenu = Ghost ,UserID=Sneaky,, Solo,Blank=,AtlUser=Mine");
+            Assert.Equal(new[] { "GhostMenu", "Solo", "Blank", "AtlUser" }, extra.Keys);
+            Assert.Equal(new[] { "Ghost", "Solo", "Blank", "Mine" }, extra.Values);
+            Assert.True(CheatTags.TryMatch("GhostMenu", extra, out CheatTags.Tag tag));
+            Assert.Equal(("Ghost", false), (tag.Menu, tag.Owner));
+            Assert.True(CheatTags.TryMatch("AtlUser", extra, out tag));
+            Assert.Equal("Atlas", tag.Menu);
+            Assert.True(CheatTags.TryMatch("CherryOwner", null, out tag) && tag.Owner);
+            Assert.False(CheatTags.TryMatch("ghostmenu", extra, out _));
+            Assert.False(CheatTags.TryMatch(null, extra, out _));
+            Assert.Empty(CheatTags.ParseExtra(null));
+            Assert.StartsWith("is the owner of the Cherry cheat menu", CheatTags.Reason("CherryOwner", tag));
+        }
+
+        [Fact]
+        public void TheModListReadsMatchersAndCheatLinesAndSkipsTheRest()
+        {
+            KnownMods known = KnownMods.Parse("# list\r\nrpc:HudSync = Hud | Cam\nprop:CubeX = Cube-X\ncheat:Cube-X = 90\n" +
+                "cheat:Hud = 150\ncheat:Cam = x\nprop:NoEquals\nnocolon = A\nrpc: = A\nprop:Empty = | \n");
+            Assert.Equal(2, known.Count);
+            Assert.True(known.TryRpc("HudSync", out string[] mods));
+            Assert.Equal(new[] { "Hud", "Cam" }, mods);
+            Assert.False(known.TryProperty("HudSync", out _));
+            Assert.False(known.TryProperty("Empty", out _));
+            Assert.Equal(100, known.CheatChance("Hud"));
+            Assert.Equal(KnownMods.DefaultCheat, known.CheatChance("Cam"));
+            Assert.Equal(53, known.CheatChance(mods)); // (100 + 5) / 2, rounded up
+            Assert.Equal(KnownMods.UnlistedCheat, known.CheatChance((string[])null));
+            Assert.True(known.TryProperty("CubeX", out mods));
+            Assert.Equal(90, known.CheatChance(mods));
+            Assert.Equal("one of A, B, C (+1 more)", KnownMods.Describe(new[] { "A", "B", "C", "D" }));
+            Assert.Equal(0, KnownMods.Parse(null).Count);
+        }
+
+        [Theory]
+        [InlineData(30, false, 90, 90)]   // raised to the mod's floor
+        [InlineData(95, false, 90, 95)]   // never lowered
+        [InlineData(30, false, 150, 99)]  // capped at 99
+        [InlineData(30, false, 0, 30)]    // no mod, no floor
+        [InlineData(0, true, 90, 0)]      // CONFIRMED is left alone
+        public void AModFloorOnlyRaisesAnUnconfirmedPercent(int percent, bool confirmed, int floor, int expected)
+        {
+            var result = new ScoreResult { Percent = percent, Confirmed = confirmed, Band = Scoring.BandFor(percent, confirmed) };
+            Scoring.ApplyFloor(result, floor, "Cube-X");
+            Assert.Equal(expected, result.Percent);
+            Assert.Equal(Scoring.BandFor(expected, confirmed), result.Band);
+            Assert.Equal(expected != percent ? "Cube-X" : null, result.FloorMod);
+        }
+    }
+}
