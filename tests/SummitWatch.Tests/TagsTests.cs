@@ -28,11 +28,10 @@ namespace SummitWatch.Tests
             Assert.False(lobby.Has("Carol (actor 3, id 300) ["), all);
             Assert.True(lobby.Has("log| Mods seen: Carol runs an unlisted mod (25% likely a cheat; sent network call \"HudSync\")"), all);
             Assert.True(lobby.Has("log| Mods seen: Carol runs an unlisted mod (25% likely a cheat; sent player tag \"HudMod\")"), all);
-            Assert.True(lobby.Has("log| Mods seen: Carol runs Cube-X (90% likely a cheat; sent room setting \"CubeX\"); their % can't drop below 90% now"), all);
-            Assert.Equal(3, lobby.Count("log| Mods seen:")); // not UserID, JumpRpc or the unknown room setting Seed
+            Assert.Equal(2, lobby.Count("log| Mods seen:")); // not UserID, JumpRpc or the room settings no listed mod sets
             int carol = lobby.Lines.IndexOf("gui| button: Carol");
-            Assert.Equal("gui| label: 90%  Very likely", lobby.Lines[carol + 1]);
-            Assert.Contains("gui| label:     Mods (keeps them at 90%+): Cube-X 90%, unlisted mod 25%", lobby.Lines);
+            Assert.Equal("gui| label: 25%  Watch", lobby.Lines[carol + 1]);
+            Assert.Contains("gui| label:     Mods (keeps them at 25%+): unlisted mod 25%", lobby.Lines);
         }
 
         [Fact]
