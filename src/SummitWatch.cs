@@ -185,7 +185,7 @@ namespace SummitWatch
                 {
                     GUILayout.Space(10);
                     GUILayout.Label("Kicked this session", Styles.Header);
-                    foreach (var k in w.KickedThisSession)
+                    foreach (var k in w.KickedThisSession.ToArray())
                     {
                         GUILayout.BeginHorizontal();
                         GUILayout.Label(k.Name, Styles.Label, GUILayout.Width(200));

@@ -3140,6 +3140,7 @@ namespace SummitWatch
         private void DoUnkick(KickedEntry e, string by)
         {
             if (!IAmHost) return;
+            Uncontain(e.Actor);
             _kicks.Unkick(e.UserId, e.Actor);
             _rejoins.Forget(e.UserId);
             try
@@ -3150,7 +3151,6 @@ namespace SummitWatch
                     session.IsBanned = false;
             }
             catch (Exception ex) { Plugin.LogOnce("Unkick", ex); }
-            Uncontain(e.Actor);
             _kicked.Remove(e);
             if (!string.IsNullOrEmpty(e.UserId) && Bans.Remove(e.UserId))
             {

@@ -189,6 +189,7 @@ namespace SummitWatch
             AddDetector(cfg, "ItemFlood", 0.7f, 0.9f);
             AddDetector(cfg, "ForceWin", 1.0f, 1.0f);
             AddDetector(cfg, "Fling", 0.6f, 0.85f);
+            AddDetector(cfg, "IgnoredKick", 1.0f, 1.0f);
             AddDetector(cfg, "HugeForce", 0.7f, 0.9f);
             AddDetector(cfg, "GroundedInAir", 0.6f, 0.85f);
             AddDetector(cfg, "DefyGravity", 0.5f, 0.85f);
