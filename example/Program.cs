@@ -1,7 +1,8 @@
 // The host's part: plays BepInEx (creates the plug-in so Awake runs), the game and the other players' games from a
 // script, one command a line (see README). It only reads the script and sets the stand-ins' state; what Summit Watch
 // does is printed: log| evidence log, net| what your game sends, ran| remote RPCs that ran, gui| the GUI on show,
-// clip| the clipboard, feed| the game's feed, tag| nametag slots, bepinex| the plug-in's BepInEx log.
+// clip| the clipboard, feed| the game's feed, tag| nametag slots, body| whether each scout's body collides with yours,
+// bepinex| the plug-in's BepInEx log.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -483,6 +484,9 @@ namespace Example
                 bool shown = slot.gameObject.activeSelf && slot.group.alpha > 0f;
                 _out.WriteLine($"tag| slot {i}: {slot.text.text} at {p.x.ToString("0.0", Inv)} {p.y.ToString("0.0", Inv)} {p.z.ToString("0.0", Inv)}, {(shown ? "shown" : "hidden")}");
             }
+            foreach (Character c in _scouts.Values.Where(c => me != null && c != me))
+                _out.WriteLine($"body| {c.characterName} " + (Physics.GetIgnoreCollision(me.GetComponent<Collider>(), c.GetComponent<Collider>())
+                    ? "passes through yours" : "collides with yours"));
         }
 
         // ------------------------------------------------------------ parsing

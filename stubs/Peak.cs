@@ -45,9 +45,10 @@ public class Character : MonoBehaviour
 
     private void Awake() => AllCharacters.Add(this);
 
-    // The game keeps these timers from its own physics.
+    // The game keeps these timers from its own physics; a warp is over by the next physics step.
     private void FixedUpdate()
     {
+        warping = false;
         if (data.isGrounded) { data.groundedFor += Time.fixedDeltaTime; data.sinceGrounded = 0f; }
         else { data.groundedFor = 0f; data.sinceGrounded += Time.fixedDeltaTime; }
     }
@@ -70,6 +71,7 @@ public class Character : MonoBehaviour
 
     public void WarpPlayerRPC(Vector3 position, bool poof)
     {
+        warping = true;
         MoveTo(position);
         foreach (Bodypart part in refs.ragdoll?.partList ?? new List<Bodypart>())
             if (part?.Rig != null) part.Rig.linearVelocity = Vector3.zero;
