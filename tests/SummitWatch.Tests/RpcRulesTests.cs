@@ -26,46 +26,27 @@ namespace SummitWatch.Tests
             Assert.False(lobby.Has("Carol (actor 3, id 300) ["), lobby.ToString());
         }
 
+        // Bob acting on Carol's scout ("own": on his); setup may name a flag of RpcFacts to set (TargetIsCharacter: to clear).
         private static RpcFacts Facts(string method, string setup)
         {
-            var f = new RpcFacts { Method = method, SenderActor = 2, TargetOwnerActor = 3, TargetIsCharacter = true, TargetName = "Carol" };
-            switch (setup)
-            {
-                case "host": f.SenderIsHost = true; break;
-                case "own": f.TargetOwnerActor = 2; break;
-                case "item": f.TargetIsCharacter = false; break;
-                case "cannibal": f.CannibalismPossible = true; break;
-                case "thrown": f.SenderOwnsThrownWarpItemOfTarget = true; break;
-                case "wasHost": f.SenderWasHostRecently = true; break;
-                case "hook": f.SenderHoldingRescueHook = true; break;
-                case "kick": f.IsKick = true; f.SenderDistance = 2f; break;
-                case "farKick": f.IsKick = true; f.SenderDistance = 4f; break;
-                case "creature": f.TargetHeldByCreature = true; break;
-                case "warpItem": f.SenderUsedWarpItemRecently = true; break;
-                case "segment": f.RecentSegmentChange = true; break;
-                case "spawnPoint": f.TargetNearSpawnPoint = true; break;
-                case "rescued": f.SenderRescued = true; break;
-                case "effigy": f.SenderUsedEffigyRecently = true; break;
-                case "chest": f.SenderNearRespawnChest = true; break;
-                case "skeleton": f.SenderNearSkeleton = true; break;
-                case "allowed": f.SpawnItemAllowed = true; break;
-            }
-            return f;
+            object f = new RpcFacts { Method = method, SenderActor = 2, TargetOwnerActor = setup == "own" ? 2 : 3, TargetIsCharacter = true, TargetName = "Carol" };
+            typeof(RpcFacts).GetField(setup)?.SetValue(f, setup != "TargetIsCharacter");
+            return (RpcFacts)f;
         }
 
         [Theory]
         [InlineData("RPCA_Die", "", "Puppeteer")]
-        [InlineData("RPCA_Die", "host", null)]
+        [InlineData("RPCA_Die", "SenderIsHost", null)]
         [InlineData("RPCA_Die", "own", null)]
-        [InlineData("RPCA_Die", "item", null)]
-        [InlineData("RPCA_Die", "cannibal", null)]
-        [InlineData("WarpPlayerRPC", "thrown", null)]
+        [InlineData("RPCA_Die", "TargetIsCharacter", null)]
+        [InlineData("RPCA_Die", "CannibalismPossible", null)]
+        [InlineData("WarpPlayerRPC", "SenderOwnsThrownWarpItemOfTarget", null)]
         [InlineData("RPCA_AddForceToBodyPart", "", null)]
         [InlineData("RPC_GetKicked", "", "HostKick")]
-        [InlineData("RPC_GetKicked", "host", null)]
-        [InlineData("RPC_GetKicked", "wasHost", null)]
+        [InlineData("RPC_GetKicked", "SenderIsHost", null)]
+        [InlineData("RPC_GetKicked", "SenderWasHostRecently", null)]
         [InlineData("RPC_SyncTime", "", "HostTimer")]
-        [InlineData("RPCEndGame_ForceWin", "host", "ForceWin")]
+        [InlineData("RPCEndGame_ForceWin", "SenderIsHost", "ForceWin")]
         public void ProofAndHostOnlyRules(string method, string setup, string detector)
         {
             RpcFacts f = Facts(method, setup);
@@ -78,15 +59,14 @@ namespace SummitWatch.Tests
         [InlineData("RPCA_AddForceToBodyPart", "", 501f, 0f, "impossible force (501")]
         [InlineData("RPCA_AddForceToBodyPart", "", 500f, 0f, null)]
         [InlineData("RPCA_AddForceToBodyPart", "", float.NaN, 0f, "impossible force (NaN")]
-        [InlineData("RPCA_AddForceToBodyPart", "hook", 900f, 0f, null)]
-        [InlineData("RPCA_AddForceToBodyPart", "creature", 900f, 0f, null)]
-        [InlineData("RPCA_AddForceToBodyPart", "host", 900f, 0f, null)]
+        [InlineData("RPCA_AddForceToBodyPart", "SenderHoldingRescueHook", 900f, 0f, null)]
+        [InlineData("RPCA_AddForceToBodyPart", "TargetHeldByCreature", 900f, 0f, null)]
+        [InlineData("RPCA_AddForceToBodyPart", "SenderIsHost", 900f, 0f, null)]
         [InlineData("RPCA_AddForceAtPosition", "", 20001f, 0f, "impossible force (20001")]
         [InlineData("RPCA_Fall", "", 0f, 31f, "down for 31 s")]
-        [InlineData("RPCA_AddForceAtPosition", "kick", 101f, 0f, "impossible kick (force 101")]
-        [InlineData("RPCA_Fall", "kick", 0f, 4f, "kicked Carol down for 4 s")]
-        [InlineData("RPCA_AddForceAtPosition", "farKick", 20f, 0f, "from 4 m away")]
-        [InlineData("RPCA_AddForceAtPosition", "kick", 20f, 1f, null)]
+        [InlineData("RPCA_AddForceAtPosition", "IsKick", 101f, 0f, "impossible kick (force 101")]
+        [InlineData("RPCA_Fall", "IsKick", 0f, 4f, "kicked Carol down for 4 s")]
+        [InlineData("RPCA_AddForceAtPosition", "IsKick", 20f, 0f, null)]
         public void HugeForceKnowsTheGamesLimits(string method, string setup, float force, float fall, string says)
         {
             RpcFacts f = Facts(method, setup);
@@ -95,22 +75,25 @@ namespace SummitWatch.Tests
             Hit hit = NetRules.ImpossibleForce(in f, 0.7f);
             if (says == null) Assert.Null(hit);
             else Assert.Contains(says, hit.Reason);
+            // A fair kick landed from too far away.
+            f.SenderDistance = 4f;
+            if (setup == "IsKick" && says == null) Assert.Contains("from 4 m away", NetRules.ImpossibleForce(in f, 0.7f).Reason);
         }
 
         [Theory]
         [InlineData("WarpPlayerRPC", "", true)]
-        [InlineData("WarpPlayerRPC", "host", false)]
-        [InlineData("WarpPlayerRPC", "warpItem", false)]
-        [InlineData("WarpPlayerRPC", "segment", false)]
-        [InlineData("WarpPlayerRPC", "spawnPoint", false)]
-        [InlineData("WarpPlayerRPC", "rescued", false)]
+        [InlineData("WarpPlayerRPC", "SenderIsHost", false)]
+        [InlineData("WarpPlayerRPC", "SenderUsedWarpItemRecently", false)]
+        [InlineData("WarpPlayerRPC", "RecentSegmentChange", false)]
+        [InlineData("WarpPlayerRPC", "TargetNearSpawnPoint", false)]
+        [InlineData("WarpPlayerRPC", "SenderRescued", false)]
         [InlineData("WarpPlayerRPC", "other", false)]
         [InlineData("RPCA_ReviveAtPosition", "", true)]
         [InlineData("RPCA_ReviveAtPosition", "own", false)]
-        [InlineData("RPCA_ReviveAtPosition", "host", false)]
-        [InlineData("RPCA_ReviveAtPosition", "effigy", false)]
-        [InlineData("RPCA_ReviveAtPosition", "chest", false)]
-        [InlineData("RPCA_ReviveAtPosition", "skeleton", false)]
+        [InlineData("RPCA_ReviveAtPosition", "SenderIsHost", false)]
+        [InlineData("RPCA_ReviveAtPosition", "SenderUsedEffigyRecently", false)]
+        [InlineData("RPCA_ReviveAtPosition", "SenderNearRespawnChest", false)]
+        [InlineData("RPCA_ReviveAtPosition", "SenderNearSkeleton", false)]
         public void SelfWarpAndForeignReviveOnlyWithoutAnExcuse(string method, string setup, bool hit)
         {
             RpcFacts f = Facts(method, setup);
@@ -122,7 +105,7 @@ namespace SummitWatch.Tests
         [Theory]
         [InlineData("RPC_SpawnItemInHandMaster", "", "in their hand")]
         [InlineData("InstantiateAndGrabRPC", "", "into their hands")]
-        [InlineData("InstantiateAndGrabRPC", "allowed", null)]
+        [InlineData("InstantiateAndGrabRPC", "SpawnItemAllowed", null)]
         [InlineData("RPCA_Die", "", null)]
         public void SpawnRequestsUnlessAllowed(string method, string setup, string says)
         {
@@ -152,7 +135,7 @@ namespace SummitWatch.Tests
             Assert.Equal("ForceSpam", hit.Detector);
             Assert.Contains("5 times", hit.Reason);
             Assert.Null(Push(2.75));                                         // counted afresh after firing
-            foreach (string setup in new[] { "host", "own", "hook", "creature" })
+            foreach (string setup in new[] { "SenderIsHost", "own", "SenderHoldingRescueHook", "TargetHeldByCreature" })
             {
                 var other = new ForceSpamDetector(1, 2.0, 0.5f);
                 RpcFacts g = Facts("RPCA_AddForceToBodyPart", setup);
