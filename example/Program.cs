@@ -394,6 +394,8 @@ namespace Example
             Item item = go.AddComponent<Item>();
             go.AddComponent<LootData>().spawnLocations = (SpawnPool)pools;
             if (name == "Dynamite") go.AddComponent<Dynamite>();
+            if (name == "Backpack") go.AddComponent<Backpack>();
+            if (name == "Berrynana") go.AddComponent<Action_ConsumeAndSpawn>().itemToSpawn = Template("BerrynanaPeel");
             PhotonNetwork.Prefabs[name] = go;
             var db = SingletonAsset<ItemDatabase>.Instance.itemLookup;
             db[(ushort)db.Count] = item;

@@ -122,6 +122,15 @@ public class CharacterItems : MonoBehaviour
 {
     public Optionable<byte> currentSelectedSlot;
     public PhotonView photonView => GetComponent<PhotonView>();
+
+    // The game's own: the item in the scout's hands is used up or put away.
+    public void DestroyHeldItemRpc()
+    {
+        Character c = GetComponent<Character>();
+        if (c == null || c.data.currentItem == null) return;
+        Destroy(c.data.currentItem.gameObject);
+        c.data.currentItem = null;
+    }
 }
 
 public class CharacterRagdoll
