@@ -39,7 +39,9 @@ namespace SummitWatch.Tests
             Assert.Equal(1, host.Count("ran| RPC_SpawnItemInHandMaster"));
             Assert.Equal(1, host.Count("ran| InstantiateAndGrabRPC"));
             Assert.True(host.Has("Spawn cleanup: Apple from Bob hidden on your screen (ItemSpawn)"), host.ToString());
-            Assert.Equal(4, host.Count("Bob (actor 2, id 200) [ItemSpawn]"));
+            Assert.True(host.Has("[ItemSpawn] spawned a BerrynanaPeel out of nothing"), host.ToString());
+            Assert.False(host.Has("Item] spawned a BerrynanaPeel"), host.ToString());
+            Assert.Equal(6, host.Count("Bob (actor 2, id 200) [ItemSpawn]"));
             Assert.False(host.Has("Carol (actor 3, id 300) ["), host.ToString());
 
             Lobby client = Scripts.Play("spawns.txt", client: 3);
@@ -66,6 +68,15 @@ namespace SummitWatch.Tests
             Lobby lobby = Scripts.Play("spawns.txt", cfg: "[SpawnCleanup]\nFromInventory = false\n");
             Assert.True(lobby.Has("Spawn cleanup: Dynamite from Bob already gone (ImpossibleItem)"), lobby.ToString());
             Assert.False(lobby.Has("DestroyHeldItemRpc to All"), lobby.ToString());
+        }
+
+        [Fact]
+        public void AContainedPlayersSpawnsAreRemovedAtOnce()
+        {
+            Lobby lobby = Scripts.Play("spawns.txt", cfg: "[Kick]\nAutoKickConfirmed = true\n");
+            Assert.True(lobby.Has("log| Bob ignored the kick: Summit Watch is treating them as gone"), lobby.ToString());
+            Assert.True(lobby.Has("net| destroy Apple"), lobby.ToString());
+            Assert.Equal(5, lobby.Count("Bob (actor 2, id 200) [ItemSpawn]"));
         }
 
         [Fact]
