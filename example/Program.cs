@@ -395,7 +395,8 @@ namespace Example
             go.AddComponent<LootData>().spawnLocations = (SpawnPool)pools;
             if (name == "Dynamite") go.AddComponent<Dynamite>();
             if (name == "Backpack") go.AddComponent<Backpack>();
-            if (name == "Berrynana") go.AddComponent<Action_ConsumeAndSpawn>().itemToSpawn = Template("BerrynanaPeel");
+            if (name == "Berrynana" && PhotonNetwork.Prefabs.TryGetValue("BerrynanaPeel", out GameObject peel))
+                go.AddComponent<Action_ConsumeAndSpawn>().itemToSpawn = peel.GetComponent<Item>(); // eating one leaves its peel
             PhotonNetwork.Prefabs[name] = go;
             var db = SingletonAsset<ItemDatabase>.Instance.itemLookup;
             db[(ushort)db.Count] = item;
