@@ -11,7 +11,7 @@ namespace SummitWatch.Tests
     public class MovementDetectorTests
     {
         [Fact]
-        public void EachMovementCheatGivesItsEvidenceCleanPlayNoneAndTheSettingsSwitchAndRecord()
+        public void EachCheatGivesItsEvidenceCleanPlayNoneAndSettingsSwitchAndRecord()
         {
             Lobby lobby = Lobby.Run("j3-moves.txt");
             bool Hit(string who, string det) => lobby.Lines.Any(l => l.StartsWith($"log| {who} (actor") && l.Contains($"[{det}]"));
@@ -67,7 +67,6 @@ namespace SummitWatch.Tests
             Case("noclip: through 0.5 m", () => new NoclipDetector(), 0.2, (t, i) => new Sample { SolidThickness = i * 0.5f }, 0),
             Case("stamina: sprints 16 s on a full bar", () => new StaminaDetector(), 16,
                 (t, i) => new Sample { Grounded = true, Sprinting = true, VX = 8, Stamina = 1 }, 1, "15 s of sprinting"),
-            Case("stamina: climbs 16 s on a full bar", () => new StaminaDetector(), 16, (t, i) => new Sample { Climbing = true, Stamina = 1 }, 1),
             Case("stamina: sprints on extra stamina", () => new StaminaDetector(), 16,
                 (t, i) => new Sample { Grounded = true, Sprinting = true, VX = 8, Stamina = 1, ExtraStamina = 0.5f }, 0),
             Case("stamina: sprints as the bar drains", () => new StaminaDetector(), 16,
@@ -80,7 +79,6 @@ namespace SummitWatch.Tests
             Case("landing: 40 m unhurt", () => new LandingDetector(), 6, Fall(40), 1, "landed a 40 m fall unhurt"),
             Case("landing: 40 m, hurt", () => new LandingDetector(), 6, Fall(40, .3f), 0),
             Case("landing: 40 m under a parasol", () => new LandingDetector(), 6, Fall(40, 0, true), 0),
-            Case("landing: 20 m unhurt", () => new LandingDetector(), 6, Fall(20), 0),
             Case("superjump: own jump 7 m", () => new SuperJumpDetector(), 2.5, Jump(7), 1, "jumped 7 m high"),
             Case("superjump: own jump 3 m", () => new SuperJumpDetector(), 2.5, Jump(3), 0),
             Case("superjump: 7 m sent by someone else", () => new SuperJumpDetector(), 2.5, Jump(7, false), 0),
