@@ -464,9 +464,16 @@ namespace Example
 
         private void Flush()
         {
-            if (_log == null && EvidenceLog.LogPath.Length > 0)
-                _log = new StreamReader(new FileStream(EvidenceLog.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
             string line;
+            if (_log == null && EvidenceLog.LogPath.Length > 0)
+            {
+                // A session started in the same second shares the file: print from this session's first line.
+                _log = new StreamReader(new FileStream(EvidenceLog.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+                var earlier = new List<string>();
+                while ((line = _log.ReadLine()) != null) earlier.Add(line);
+                int first = earlier.FindLastIndex(l => l.EndsWith("session started"));
+                foreach (string l in earlier.Skip(Math.Max(0, first))) _out.WriteLine("log| " + l.Substring(Math.Min(10, l.Length)));
+            }
             while (_log != null && (line = _log.ReadLine()) != null) _out.WriteLine("log| " + line.Substring(Math.Min(10, line.Length)));
             if (GUIUtility.systemCopyBuffer != _clip)
             {
