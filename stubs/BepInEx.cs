@@ -83,12 +83,6 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changed) => ChangedSetting = changed;
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
@@ -118,8 +112,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) => _value = defaultValue;
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -127,8 +119,7 @@ namespace BepInEx.Configuration
             {
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -198,7 +189,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        public event EventHandler SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -257,9 +248,9 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, sb.ToString());
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, EventArgs.Empty);
             if (SaveOnConfigSet) Save();
         }
 

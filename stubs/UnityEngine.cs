@@ -307,7 +307,6 @@ namespace UnityEngine
         public static float time => (float)timeAsDouble;
         public static int frameCount { get; internal set; }
         public static float fixedDeltaTime => 0.02f;
-        public static float deltaTime => 0.02f;
     }
 
     public static class Application
@@ -319,7 +318,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static event Action<string> Logged;
-        public static void Log(object message) => Logged?.Invoke(message?.ToString());
         public static void LogException(Exception e) => Logged?.Invoke(e?.ToString());
     }
 

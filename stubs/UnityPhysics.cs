@@ -10,7 +10,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public virtual Bounds bounds => new Bounds { min = transform.position, max = transform.position };
     }
 
@@ -77,7 +76,7 @@ namespace UnityEngine
             dir = dir.normalized;
             foreach (BoxCollider box in Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None))
             {
-                if (!box.enabled || box.isTrigger || (mask & (1 << box.gameObject.layer)) == 0) continue;
+                if (!box.enabled || (mask & (1 << box.gameObject.layer)) == 0) continue;
                 Bounds b = box.bounds;
                 Vector3 grow = new Vector3(radius, radius, radius);
                 if (Slab(o, dir, b.min - grow, b.max + grow, out float t) && t <= max)
