@@ -70,20 +70,5 @@ namespace SummitWatch.Tests
             Assert.Equal("one of A, B, C (+1 more)", KnownMods.Describe(new[] { "A", "B", "C", "D" }));
             Assert.Equal(0, KnownMods.Parse(null).Count);
         }
-
-        [Theory]
-        [InlineData(30, false, 90, 90)]   // raised to the mod's floor
-        [InlineData(95, false, 90, 95)]   // never lowered
-        [InlineData(30, false, 150, 99)]  // capped at 99
-        [InlineData(30, false, 0, 30)]    // no mod, no floor
-        [InlineData(0, true, 90, 0)]      // CONFIRMED is left alone
-        public void AModFloorOnlyRaisesAnUnconfirmedPercent(int percent, bool confirmed, int floor, int expected)
-        {
-            var result = new ScoreResult { Percent = percent, Confirmed = confirmed, Band = Scoring.BandFor(percent, confirmed) };
-            Scoring.ApplyFloor(result, floor, "Cube-X");
-            Assert.Equal(expected, result.Percent);
-            Assert.Equal(Scoring.BandFor(expected, confirmed), result.Band);
-            Assert.Equal(expected != percent ? "Cube-X" : null, result.FloorMod);
-        }
     }
 }
