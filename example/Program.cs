@@ -184,6 +184,13 @@ namespace Example
                 case "item":
                     ItemTemplate(a[0], a.Count > 1 ? uint.Parse(a[1].Substring(a[1].IndexOf('=') + 1), Inv) : 0u);
                     break;
+                case "spawner":
+                {
+                    var go = new GameObject("Spawner");
+                    go.transform.position = V(a[1], a[2], a[3]);
+                    go.AddComponent<Spawner>().spawnedObjectPrefab = Template(a[0]).gameObject;
+                    break;
+                }
                 case "inventory":
                 {
                     Character c = _scouts[I(a[0])];
