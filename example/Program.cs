@@ -148,6 +148,7 @@ namespace Example
                 {
                     var p = new Player(I(a[0]), a[1], a[2]);
                     PhotonNetwork.CurrentRoom.Players[p.ActorNumber] = p;
+                    if (a.Count == 4 && a[3] == "none") break; // still loading: no scout yet
                     Scout(p, a.Count >= 6 ? V(a[3], a[4], a[5]) : new Vector3(2, 0, 0));
                     break;
                 }

@@ -14,7 +14,7 @@ namespace SummitWatch.Tests
             {
                 "Bob from killing you", "Bob from knocking you out", "Bob from teleporting you (WarpPlayerRPC)", "Bob from turning you to stone",
                 "Bob from sticking you in place", "Bob from teleporting you (a fake revive)", "Bob from ragdolling you", "Bob from kicking you",
-                "Bob from ending the run", "Carol from flinging you", "Carol from kicking you",
+                "Bob from ending the run", "Carol from flinging you", "Carol from kicking you", "Zed from killing you",
             })
                 Assert.True(lobby.Has("log| Shield: refused " + what), what + "\n" + lobby);
             // Refused RPCs never ran; the undo went to the others.
