@@ -192,6 +192,13 @@ namespace Example
                     go.AddComponent<Spawner>().spawnedObjectPrefab = Template(a[0]).gameObject;
                     break;
                 }
+                case "fakeitem":
+                {
+                    var go = new GameObject("FakeItem");
+                    go.transform.position = V(a[1], a[2], a[3]);
+                    Singleton<FakeItemManager>.Instance.fakeItems[I(a[0])] = go.AddComponent<FakeItem>();
+                    break;
+                }
                 case "inventory":
                 {
                     Character c = _scouts[I(a[0])];
