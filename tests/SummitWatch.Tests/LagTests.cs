@@ -11,7 +11,7 @@ namespace SummitWatch.Tests
         [Fact]
         public void ExplosionsAreLoggedScoredNamedAndCapped()
         {
-            Lobby lobby = Scripts.Play("blasts.txt");
+            Lobby lobby = Lobby.Run("blasts.txt");
             Assert.True(lobby.Has("log| Explosion: dynamite that Bob spawned from nowhere went off, near Bob (5 m)"), lobby.ToString());
             Assert.True(lobby.Has("log| Explosion: dynamite (its fuse ran on Carol's game), near Carol (2 m)"), lobby.ToString());
             Assert.True(lobby.Has("log| Explosion: dynamite set off by Bob, near Carol (2 m) (skipped on your screen)"), lobby.ToString());
@@ -29,7 +29,7 @@ namespace SummitWatch.Tests
         [Fact]
         public void PilesAreCappedAndClearLagTakesTwoClicks()
         {
-            Lobby host = Scripts.Play("piles.txt");
+            Lobby host = Lobby.Run("piles.txt");
             Assert.True(host.Has("log| Lag guard: 20 spawned Apple piled up near you: kept the 10 nearest, switched 10 off on your screen"), host.ToString());
             Assert.Equal(1, host.Count("Cleared lag"));
             Assert.True(host.Has("log| Cleared lag: 10 piled-up items removed for everyone; saved messages of 1 suspected cheater cleared; memory freed (10x Apple)"), host.ToString());
@@ -37,7 +37,7 @@ namespace SummitWatch.Tests
             Assert.True(host.Has("net| remove saved RPCs of Bob (actor 2)"), host.ToString());
             Assert.False(host.Has("saved RPCs of Carol"), host.ToString());
 
-            Lobby client = Scripts.Play("piles.txt", client: 4, cfg: "[LagGuard]\nEnabled = false\n");
+            Lobby client = Lobby.Run("piles.txt", client: 4, cfg: "[LagGuard]\nEnabled = false\n");
             Assert.False(client.Has("Lag guard:"), client.ToString());
             Assert.True(client.Has("log| Cleared lag: 10 piled-up items switched off on your screen; memory freed (10x Apple)"), client.ToString());
             Assert.False(client.Has("net| destroy") || client.Has("remove saved RPCs"), client.ToString());

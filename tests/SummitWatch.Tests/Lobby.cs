@@ -12,7 +12,20 @@ namespace SummitWatch.Tests
         public readonly string Dir = Directory.CreateTempSubdirectory("summitwatch-").FullName;
         public List<string> Lines = new List<string>();
 
-        public static Lobby Run(string script) => new Lobby().Again(script);
+        /// <summary>Runs a script with these settings already in summitwatch.cfg, as a client of actor `client` when
+        /// its `#client` line becomes `host N`.</summary>
+        public static Lobby Run(string script, int client = 0, string cfg = null)
+        {
+            var lobby = new Lobby();
+            if (cfg != null)
+            {
+                Directory.CreateDirectory(Path.Combine(lobby.Dir, "BepInEx", "config"));
+                File.WriteAllText(Path.Combine(lobby.Dir, "BepInEx", "config", "summitwatch.cfg"), cfg);
+            }
+            if (client == 0) return lobby.Again(script);
+            string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "scripts", script));
+            return lobby.Again(text.Replace("#client", "host " + client));
+        }
 
         /// <summary>Runs a script from tests/SummitWatch.Tests/scripts, or inline text, in the same folder (so settings carry over).</summary>
         public Lobby Again(string script)

@@ -9,7 +9,7 @@ namespace SummitWatch.Tests
         [Fact]
         public void RolesComeFromTheHostAreSavedAndBroadcastAndADemotionTakesBackSpawns()
         {
-            Lobby lobby = TagsTests.WithConfig("[General]\nTrustedPlayers = dee, Zed\n", "roles.txt");
+            Lobby lobby = Lobby.Run("roles.txt", cfg: "[General]\nTrustedPlayers = dee, Zed\n");
             string all = lobby.ToString();
             // A client: only the host's list counts.
             Assert.True(lobby.Has("log| Ignored a trust list from Carol: they aren't the host"), all);

@@ -1,34 +1,15 @@
-using System;
-using System.IO;
 using SummitWatch.Core;
 using Xunit;
 
 namespace SummitWatch.Tests
 {
-    /// <summary>Runs one of the scripts as host, or as a client when `#client` becomes `host N`, with a config of its own.</summary>
-    internal static class Scripts
-    {
-        public static Lobby Play(string script, int client = 0, string cfg = null)
-        {
-            var lobby = new Lobby();
-            if (cfg != null)
-            {
-                Directory.CreateDirectory(Path.Combine(lobby.Dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(lobby.Dir, "BepInEx", "config", "summitwatch.cfg"), cfg);
-            }
-            if (client == 0) return lobby.Again(script);
-            string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "scripts", script));
-            return lobby.Again(text.Replace("#client", "host " + client));
-        }
-    }
-
     // J8 and J9: item spawns judged, excused and cleaned up; floods of items and of spawn requests.
     public class SpawnTests
     {
         [Fact]
         public void SpawnsAreJudgedExcusedAndDeletedByTheHostOrHiddenByAClient()
         {
-            Lobby host = Scripts.Play("spawns.txt");
+            Lobby host = Lobby.Run("spawns.txt");
             Assert.True(host.Has("[ImpossibleItem, PROOF] spawned a Dynamite right in front of them"), host.ToString());
             Assert.True(host.Has("[OutOfBiome] spawned a Lantern out of nothing, which only appears in a later biome"), host.ToString());
             Assert.True(host.Has("net| destroy Dynamite (5000)"), host.ToString());
@@ -44,7 +25,7 @@ namespace SummitWatch.Tests
             Assert.Equal(6, host.Count("Bob (actor 2, id 200) [ItemSpawn]"));
             Assert.False(host.Has("Carol (actor 3, id 300) ["), host.ToString());
 
-            Lobby client = Scripts.Play("spawns.txt", client: 3);
+            Lobby client = Lobby.Run("spawns.txt", client: 3);
             Assert.True(client.Has("Spawn cleanup: Dynamite from Bob hidden on your screen (ImpossibleItem)"), client.ToString());
             Assert.True(client.Has("Spawn cleanup: Dynamite from Bob already gone (ImpossibleItem)"), client.ToString());
             Assert.False(client.Has("net| destroy") || client.Has("Refused spawn request"), client.ToString());
@@ -55,7 +36,7 @@ namespace SummitWatch.Tests
         [InlineData("Strong", true)]
         public void TheCleanupLevelDecidesWhatGoesAndWhetherRequestsAreRefused(string level, bool strong)
         {
-            Lobby lobby = Scripts.Play("spawns.txt", cfg: "[SpawnCleanup]\nLevel = " + level + "\n");
+            Lobby lobby = Lobby.Run("spawns.txt", cfg: "[SpawnCleanup]\nLevel = " + level + "\n");
             Assert.Equal(2, lobby.Count("Spawn cleanup: Dynamite from Bob deleted for everyone"));
             Assert.Equal(strong, lobby.Has("Spawn cleanup: Lantern from Bob"));
             Assert.Equal(strong, lobby.Has("Refused spawn request from Bob"));
@@ -65,7 +46,7 @@ namespace SummitWatch.Tests
         [Fact]
         public void FromInventoryOffLeavesAStowedItemAlone()
         {
-            Lobby lobby = Scripts.Play("spawns.txt", cfg: "[SpawnCleanup]\nFromInventory = false\n");
+            Lobby lobby = Lobby.Run("spawns.txt", cfg: "[SpawnCleanup]\nFromInventory = false\n");
             Assert.True(lobby.Has("Spawn cleanup: Dynamite from Bob already gone (ImpossibleItem)"), lobby.ToString());
             Assert.False(lobby.Has("DestroyHeldItemRpc to All"), lobby.ToString());
         }
@@ -73,7 +54,7 @@ namespace SummitWatch.Tests
         [Fact]
         public void AContainedPlayersSpawnsAreRemovedAtOnce()
         {
-            Lobby lobby = Scripts.Play("spawns.txt", cfg: "[Kick]\nAutoKickConfirmed = true\n");
+            Lobby lobby = Lobby.Run("spawns.txt", cfg: "[Kick]\nAutoKickConfirmed = true\n");
             Assert.True(lobby.Has("log| Bob ignored the kick: Summit Watch is treating them as gone"), lobby.ToString());
             Assert.True(lobby.Has("net| destroy Apple"), lobby.ToString());
             Assert.Equal(5, lobby.Count("Bob (actor 2, id 200) [ItemSpawn]"));
@@ -82,7 +63,7 @@ namespace SummitWatch.Tests
         [Fact]
         public void FloodsOfItemsAndRequestsAreStoppedByTheHostAndHiddenByAClient()
         {
-            Lobby host = Scripts.Play("floods.txt");
+            Lobby host = Lobby.Run("floods.txt");
             Assert.True(host.Has("log| Item flood from Bob: 12 items (Apple) in 15 s, removed for everyone"), host.ToString());
             Assert.True(host.Has("log| Item flood from Dave: 12 items (Apple) in 15 s, removed for everyone"), host.ToString());
             Assert.Equal(25, host.Count("net| destroy Apple"));
@@ -90,7 +71,7 @@ namespace SummitWatch.Tests
             Assert.Equal(12, host.Count("[SpawnRequest]"));
             Assert.False(host.Has("Carol (actor 3, id 300) ["), host.ToString());
 
-            Lobby client = Scripts.Play("floods.txt", client: 4);
+            Lobby client = Lobby.Run("floods.txt", client: 4);
             Assert.True(client.Has("log| Item flood from Bob: 12 items (Apple) in 15 s, hidden on your screen"), client.ToString());
             Assert.True(client.Has("log| Item flood from a spot near you: 12 items (Apple) in 15 s, hidden on your screen"), client.ToString());
             Assert.False(client.Has("net| destroy") || client.Has("Spawn request flood"), client.ToString());

@@ -8,19 +8,10 @@ namespace SummitWatch.Tests
     // J15: cheat-menu tags and mods seen.
     public class TagsTests
     {
-        /// <summary>Runs a script with these settings already in summitwatch.cfg.</summary>
-        internal static Lobby WithConfig(string cfg, string script)
-        {
-            var lobby = new Lobby();
-            Directory.CreateDirectory(Path.Combine(lobby.Dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(lobby.Dir, "BepInEx", "config", "summitwatch.cfg"), cfg);
-            return lobby.Again(script);
-        }
-
         [Fact]
         public void OwnTagsAreProofOthersTagsAreNotAndOtherSignalsAreModsThatHoldThePercentUp()
         {
-            Lobby lobby = WithConfig("[General]\nExtraCheatTags = GhostMenu=Ghost, UserID\n", "tags.txt");
+            Lobby lobby = Lobby.Run("tags.txt", cfg: "[General]\nExtraCheatTags = GhostMenu=Ghost, UserID\n");
             string all = lobby.ToString();
             Assert.True(lobby.Has("log| Bob (actor 2, id 200) [CheatMenu, PROOF] is running the Atlas cheat menu"), all);
             Assert.True(lobby.Has("log| Dee (actor 4, id 400) [CheatMenu, PROOF] is running the Ghost cheat menu"), all);
