@@ -1,3 +1,4 @@
+using System;
 using SummitWatch.Core;
 using Xunit;
 
