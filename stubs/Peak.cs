@@ -293,10 +293,9 @@ public class Dynamite : MonoBehaviour
 
 public class ExplosionEffect : MonoBehaviour
 {
-    public bool played;
-
+    // Plays the blast's effect; nothing is rendered here.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() => played = true;
+    private void Start() { }
 }
 
 public class Action_ConsumeAndSpawn : MonoBehaviour { public Item itemToSpawn; }
