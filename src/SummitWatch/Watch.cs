@@ -1720,9 +1720,10 @@ namespace SummitWatch
             catch (Exception e) { Plugin.LogOnce("Kick", e); }
             try { PhotonNetwork.CloseConnection(p); }
             catch (Exception e) { Plugin.LogOnce("CloseConnection", e); }
-            _kicks.Kicked(actor, p.UserId, Now);
-            NoteKicked(actor, p.UserId, name, by);
-            MaybeBlacklistKicked(actor, p.UserId, name);
+            string id = IsUnverified(actor) ? null : p.UserId; // a fake id points at its real owner
+            _kicks.Kicked(actor, id, Now);
+            NoteKicked(actor, id, name, by);
+            MaybeBlacklistKicked(actor, id, name);
             _prompts.Remove(actor);
             EvidenceLog.Line($"Kicked {name} (actor {actor}) by {by}: {why}");
             if (SwConfig.ToastsEnabled.Value) _toast.Show("kicked " + name, Now);

@@ -20,10 +20,13 @@ namespace SummitWatch.Tests
             // Bob left before the host moved to Dee: no theft. Eve took it from Dee, who was still here.
             Assert.False(lobby.Has("Host theft: Dee"), all);
             Assert.True(lobby.Has("log| Eve (actor 5) [HostTheft, PROOF] took the host role while the host (Dee) was still here"), all);
-            // Your own lobby: Zed (your id) is kicked; Kim took the host, you take it back and kick Kim.
+            // Your own lobby: Zed (your id) and Pat (Ann's) are kicked; Kim took the host, you take it back and kick Kim.
             Assert.True(lobby.Has("log| Zed (actor 7, id 100) [FakeId, PROOF]"), all);
             Assert.True(lobby.Has("log| Kicked Zed (actor 7) by Summit Watch: using someone else's id"), all);
-            Assert.Equal(2, lobby.Count("[FakeId, PROOF]")); // Mallory and Zed; not Bob, Ann, nor Dee and Eve (no id)
+            Assert.Equal(3, lobby.Count("[FakeId, PROOF]")); // Mallory, Zed and Pat; not Bob, Ann, nor Dee and Eve (no id)
+            // Pat's kick records no id: Ann, its owner, stays and the id isn't blacklisted.
+            Assert.True(lobby.Has("log| Kicked Pat (actor 9) by Summit Watch: using someone else's id"), all);
+            Assert.False(lobby.Has("Blacklist: added Pat"), all);
             Assert.True(lobby.Has("log| Kim (actor 8, id 800) [HostTheft, PROOF]"), all);
             Assert.Equal(1, lobby.Count("net| master client -> You (actor 1)"));
             Assert.True(lobby.Has("log| Kicked Kim (actor 8) by you: stole the host"), all);
