@@ -2550,7 +2550,7 @@ namespace SummitWatch
                 if (SwConfig.CalibrationMode.Value && known)
                     EvidenceLog.Line($"Item catalog: {facts.ItemName} pools=0x{pools:X} natural={facts.HasNaturalSpawn} produced={facts.ProducedInGame}" +
                         $" item_biome={facts.ItemBiomeRank} run_biome={facts.CurrentBiomeRank} front={facts.InFront} hands={facts.InHands}");
-                Hit impossible = NetRules.ImpossibleItem(in facts, SwConfig.WeightFor("UnnaturalItem"));
+                Hit impossible = NetRules.ImpossibleItem(in facts, SwConfig.WeightFor(facts.HasNaturalSpawn ? "OutOfBiome" : "UnnaturalItem"));
                 Emit(r, impossible);
                 Hit spawn = s.CreatorIsHost
                     ? NetRules.HostItemNearPlayer(in facts, SwConfig.WeightFor("ItemSpawn"))

@@ -10,9 +10,9 @@ namespace SummitWatch.Tests
         [Fact]
         public void SpawnsAreJudgedExcusedAndDeletedByTheHostOrHiddenByAClient()
         {
-            Lobby host = Lobby.Run("spawns.txt");
+            Lobby host = Lobby.Run("spawns.txt", cfg: "[Detector.OutOfBiome]\nWeight = 0.2\n[Detector.UnnaturalItem]\nWeight = 0.9\n");
             Assert.True(host.Has("[ImpossibleItem, PROOF] spawned a Dynamite right in front of them"), host.ToString());
-            Assert.True(host.Has("[OutOfBiome] spawned a Lantern out of nothing, which only appears in a later biome"), host.ToString());
+            Assert.True(host.Has("[OutOfBiome] spawned a Lantern out of nothing, which only appears in a later biome | w=0.20"), host.ToString());
             Assert.True(host.Has("net| destroy Dynamite (5000)"), host.ToString());
             Assert.Equal(2, host.Count("Spawn cleanup: Dynamite from Bob deleted for everyone (ImpossibleItem)"));
             Assert.True(host.Has("Spawn cleanup: Lantern from Bob hidden on your screen (OutOfBiome)"), host.ToString());
