@@ -10,7 +10,10 @@ namespace SummitWatch.Tests
         [Fact]
         public void OverlayCyclesMiniThenPanelWithBadgesThenOffAndModFriendlyStopsTheShield()
         {
-            Lobby lobby = Lobby.Run("panel.txt");
+            var lobby = new Lobby(); // Zed was banned before this start
+            Directory.CreateDirectory(Path.Combine(lobby.Dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(lobby.Dir, "BepInEx", "config", "summitwatch.bans.txt"), "900\t0\tZed\tcheating\n");
+            lobby.Again("panel.txt");
             string all = lobby.ToString();
             Assert.True(lobby.Has("gui| label: No other scouts yet"), all);
             Assert.True(lobby.Has("gui| label: CONFIRMED · flight lock"), all);
