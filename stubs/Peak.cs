@@ -73,6 +73,7 @@ public class Character : MonoBehaviour
     {
         warping = true;
         MoveTo(position);
+        if (GetComponent<CharacterSyncer>() is CharacterSyncer syncer) syncer.target = position;
         foreach (Bodypart part in refs.ragdoll?.partList ?? new List<Bodypart>())
             if (part?.Rig != null) part.Rig.linearVelocity = Vector3.zero;
     }
@@ -162,18 +163,34 @@ public struct CharacterSyncData
     public float stammina, extraStammina;
 }
 
-/// <summary>Receives a remote scout's movement updates and moves the scout there.</summary>
+/// <summary>Receives a remote scout's movement updates: the first places the scout, each later one carries the body
+/// there over the next physics steps, at the pace the updates came in (over at most a second).</summary>
 public class CharacterSyncer : MonoBehaviour
 {
+    internal Vector3 target;
+    private float _speed, _lastAt = -1f;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDataReceived(CharacterSyncData data)
     {
         Character c = GetComponent<Character>();
-        c.MoveTo(new Vector3(data.hipLocation.x, data.hipLocation.y, data.hipLocation.z));
+        target = new Vector3(data.hipLocation.x, data.hipLocation.y, data.hipLocation.z);
+        float since = Mathf.Min(Time.time - _lastAt, 1f);
+        if (_lastAt < 0f || since <= 0f) c.MoveTo(target);
+        else _speed = Vector3.Distance(c.Center, target) / since;
+        _lastAt = Time.time;
         Rigidbody hip = c.GetBodypartRig(BodypartType.Hip);
         if (hip != null) hip.linearVelocity = data.averageVelocity;
         c.data.isGrounded = data.isGrounded;
         c.data.isClimbingAnything = data.isClimbing || data.ropeClimbing;
+    }
+
+    private void FixedUpdate()
+    {
+        Character c = GetComponent<Character>();
+        Vector3 to = target - c.Center;
+        float step = _speed * Time.fixedDeltaTime;
+        if (_lastAt >= 0f && to != Vector3.zero) c.MoveTo(to.magnitude <= step ? target : c.Center + to.normalized * step);
     }
 }
 
