@@ -1720,7 +1720,7 @@ namespace SummitWatch
             catch (Exception e) { Plugin.LogOnce("Kick", e); }
             try { PhotonNetwork.CloseConnection(p); }
             catch (Exception e) { Plugin.LogOnce("CloseConnection", e); }
-            string id = IsUnverified(actor) ? null : p.UserId; // a fake id points at its real owner
+            string id = IsUnverified(actor) ? null : p.UserId; // a fake id is someone else's: record none
             _kicks.Kicked(actor, id, Now);
             NoteKicked(actor, id, name, by);
             MaybeBlacklistKicked(actor, id, name);
