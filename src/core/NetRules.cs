@@ -67,8 +67,8 @@ namespace SummitWatch.Core
         public static bool UnexplainedKnockdown(in RpcFacts f)
         {
             return f.Method == RpcMethods.Fall && f.TargetIsCharacter
-                && f.SenderActor != f.TargetOwnerActor && !f.IsKick
-                && !f.SenderItemNearTarget && !f.SenderHoldingRescueHook;
+                && f.SenderActor != f.TargetOwnerActor && !f.IsKick && !f.SenderIsHost
+                && !f.SenderItemNearTarget && !f.SenderHoldingRescueHook && !f.TargetHeldByCreature;
         }
 
         private static bool KickImpossible(in RpcFacts f)

@@ -23,9 +23,9 @@ namespace SummitWatch.Tests
             foreach (string undo in new[] { "RPCA_ReviveAtPosition", "RPCA_UnPassOut", "RPCA_Unstick", "RPCA_UnFall" })
                 Assert.True(lobby.Has($"net| RPC {undo} to Others on You (1001)"), undo + "\n" + lobby);
             Assert.True(lobby.Has("log| Push on you from Bob: RPCA_AddForceAtPosition force=500.0 fall=0.0 (refused)"), lobby.ToString());
-            // Five of Carol's six shoves land; her rope's knockdown lands; Bob, made Shield bypass, gets through.
+            // Five of Carol's six shoves land; her rope's knockdown lands, so does Zed's as host; Bob, made Shield bypass, gets through.
             Assert.Equal(5, lobby.Count("ran| RPCA_AddForceAtPosition on You"));
-            Assert.Equal(2, lobby.Count("ran| RPCA_Fall on You"));
+            Assert.Equal(3, lobby.Count("ran| RPCA_Fall on You"));
             Assert.Equal(2, lobby.Count("ran| WarpPlayerRPC on You"));
             Assert.True(lobby.Lines.Contains("log| Push on you from Bob: RPCA_Fall force=0.0 fall=8.0"), lobby.ToString());
             // The warp without a place isn't reported as moving you.
@@ -42,6 +42,7 @@ namespace SummitWatch.Tests
                 case "dead": f.TargetDead = true; break;
                 case "itemNear": f.SenderItemNearTarget = true; break;
                 case "hook": f.SenderHoldingRescueHook = true; break;
+                case "creature": f.TargetHeldByCreature = true; break;
                 case "kick": f.IsKick = true; f.SenderDistance = 1f; f.ForceMagnitude = 20f; f.FallSeconds = 1f; break;
                 case "longKick": f.IsKick = true; f.FallSeconds = 4f; break;
                 case "kicksOff": f.IsKick = true; f.SenderDistance = 1f; f.ForceMagnitude = 20f; f.KicksBlocked = true; break;
@@ -63,6 +64,7 @@ namespace SummitWatch.Tests
         [InlineData("RPCA_Fall", "noKnockdowns", true, false, false)]
         [InlineData("RPCA_Fall", "itemNear", true, false, false)]
         [InlineData("RPCA_Fall", "hook", true, false, false)]
+        [InlineData("RPCA_Fall", "creature", true, false, false)]
         [InlineData("RPCA_Fall", "kick", true, false, false)]
         [InlineData("RPCA_Fall", "longKick", true, false, true)]
         [InlineData("RPCA_AddForceAtPosition", "kicksOff", true, false, true)]
