@@ -235,7 +235,7 @@ namespace SummitWatch.Core
             // The host spawns created items everywhere, so the host's own items
             // are left to the host-specific checks.
             if (f.CreatorIsHost || f.Y < -400f || f.WasInInventory || f.SourceNearby
-                || f.WasEquipped || f.IsMob) return null;
+                || f.WasEquipped || f.IsMob || f.SettlingIn) return null;
             string body = f.InHands ? "straight into their hands"
                         : f.InFront ? "right in front of them" : "out of nothing";
             return new Hit("ItemSpawn", Signature(in f, weight), "spawned a " + f.ItemName + " " + body,

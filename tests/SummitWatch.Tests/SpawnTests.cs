@@ -145,7 +145,7 @@ namespace SummitWatch.Tests
             ItemSpawnFacts settling = Facts(hands: true);
             settling.SettlingIn = true;
             Assert.Null(NetRules.ImpossibleItem(in settling, 0.6f));
-            Assert.Equal(0.5f, NetRules.ItemFromNothing(in settling, 0.35f).Weight);
+            Assert.Null(NetRules.ItemFromNothing(in settling, 0.35f));
 
             ItemSpawnFacts byHost = Facts(host: true, front: true);
             Assert.Null(NetRules.ItemFromNothing(in byHost, 0.35f));
