@@ -67,7 +67,7 @@ namespace SummitWatch.Core
             return null;
         }
 
-        public void Reset() { _has = false; _hasDir = false; _times.Clear(); }
+        public void Reset() { _has = false; _hasDir = false; _times.Clear(); _quietUntil = double.NegativeInfinity; }
     }
 
     public sealed class GroundedInAirDetector : ISampleDetector
@@ -168,7 +168,7 @@ namespace SummitWatch.Core
             return y;
         }
 
-        public void Reset() { _air.Clear(); _airStart = double.NaN; _defySince = double.NaN; }
+        public void Reset() { _air.Clear(); _airStart = double.NaN; _defySince = double.NaN; _quietUntil = double.NegativeInfinity; }
     }
 
     public sealed class NoclipDetector : ISampleDetector
