@@ -100,6 +100,7 @@ namespace SummitWatch
             float opacity = Mathf.Clamp01(SwConfig.OverlayOpacity.Value);
             if (_back != null && Mathf.Approximately(opacity, _opacity)) return;
             _opacity = opacity;
+            if (_back != null) UnityEngine.Object.Destroy(_back.normal.background);
             var tex = new Texture2D(1, 1);
             tex.SetPixel(0, 0, new Color(0.06f, 0.07f, 0.10f, opacity));
             tex.Apply();

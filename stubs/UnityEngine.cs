@@ -50,6 +50,7 @@ namespace UnityEngine
         {
             if (o is GameObject go) go.DestroyTree();
             else if (o is Component c) { c.destroyed = true; c.gameObject?.components.Remove(c); }
+            else if (o is not null) o.destroyed = true;
         }
 
         public static void DontDestroyOnLoad(Object o) { }
@@ -375,12 +376,11 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
 
-    public class Texture { }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
         public Texture2D(int width, int height) { }
-        public HideFlags hideFlags;
         public void SetPixel(int x, int y, Color c) { }
         public void Apply() { }
     }
