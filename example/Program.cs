@@ -215,6 +215,9 @@ namespace Example
                     go.GetComponent<PhotonView>().ViewID = _nextView++;
                     go.GetComponent<PhotonView>().Owner = c.photonView.Owner;
                     Hold(c, go.GetComponent<Item>());
+                    // Drawn from the first slot that carries it, as the game selects that slot.
+                    ItemSlot from = c.player.itemSlots.FirstOrDefault(s => s.GetPrefabName() == a[1]);
+                    c.refs.items.currentSelectedSlot = from != null ? Optionable<byte>.Some(from.itemSlotID) : default;
                     break;
                 }
                 case "prop":

@@ -1372,7 +1372,8 @@ namespace SummitWatch
             if (found == null) return false;
             Item held = c.data != null ? c.data.currentItem : null;
             if (held != null && held.gameObject.name.Replace("(Clone)", "").Trim() == itemName &&
-                c.refs != null && c.refs.items != null)
+                c.refs != null && c.refs.items != null && c.refs.items.currentSelectedSlot.IsSome &&
+                c.refs.items.currentSelectedSlot.Value == found.itemSlotID)
                 c.refs.items.photonView.RPC("DestroyHeldItemRpc", RpcTarget.All);
             player.EmptySlot(Optionable<byte>.Some(found.itemSlotID), true);
             return true;
