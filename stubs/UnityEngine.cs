@@ -50,7 +50,6 @@ namespace UnityEngine
         {
             if (o is GameObject go) go.DestroyTree();
             else if (o is Component c) { c.destroyed = true; c.gameObject?.components.Remove(c); }
-            else if (o is not null) o.destroyed = true;
         }
 
         public static void DontDestroyOnLoad(Object o) { }
