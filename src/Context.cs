@@ -112,13 +112,13 @@ internal static class Context
     {
         if (c == null || c.data == null) return false;
         var to = p - c.Center;
-        float width = to.magnitude;
-        if (width < 0.5f || width > 2.5f) return false;
+        float distance = to.magnitude;
+        if (distance < 0.5f || distance > 2.5f) return false;
         var look = c.data.lookDirection_Flat;
         if (look.sqrMagnitude < 0.01f) look = c.data.lookDirection;
         look.y = 0;
         to.y = 0;
-        if (look.sqrMagnitude < 0.01f || to.sqrMagnitude < 0.01f) return width <= 1.5f;
+        if (look.sqrMagnitude < 0.01f || to.sqrMagnitude < 0.01f) return distance <= 1.5f;
         return Vector3.Angle(look, to) <= 50f;
     }
 

@@ -138,9 +138,9 @@ namespace SummitWatch
                 else _confirmClearUntil = now + 3;
             }
             if (GUILayout.Button(w.Config.IsOpen ? "Config: open" : "Config", Styles.Button, GUILayout.Width(110))) w.Config.Toggle();
-            bool penOn = SwConfig.Passive;
-            if (GUILayout.Button(penOn ? "Mod-friendly: ON" : "Mod-friendly: off", Styles.Button, GUILayout.Width(150)))
-                w.SetModFriendly(!penOn);
+            bool modFriendly = SwConfig.Passive;
+            if (GUILayout.Button(modFriendly ? "Mod-friendly: ON" : "Mod-friendly: off", Styles.Button, GUILayout.Width(150)))
+                w.SetModFriendly(!modFriendly);
             if (Watch.IAmHost && PhotonNetwork.InRoom)
             {
                 bool nk = SwConfig.NoKicking.Value;

@@ -361,17 +361,17 @@ internal sealed class ProfileWindow
             ? $"{Vector3.Distance(Character.localCharacter.Center, c.Center):0} m away"
             : "distance unknown";
         Item? held = c.data.currentItem;
-        string held2 = held != null
+        string hands = held != null
             ? "holding " + WarningText.SanitizeName(held.gameObject.name.Replace("(Clone)", ""))
             : "empty hands";
-        return $"{state}   ·   {near}   ·   {held2}";
+        return $"{state}   ·   {near}   ·   {hands}";
     }
 
     private static string Clock(double hitTime)
     {
-        DateTime now = DateTime.Now;
-        now = now.AddSeconds(hitTime - Watch.Now);
-        return now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+        DateTime at = DateTime.Now;
+        at = at.AddSeconds(hitTime - Watch.Now);
+        return at.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
     }
 
     /// <summary>Seconds into a short string. Under a minute we keep seconds.</summary>

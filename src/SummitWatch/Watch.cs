@@ -880,11 +880,11 @@ namespace SummitWatch
             }
             else if (method == "RocketExplodeRPC")
             {
-                Character off = view.GetComponent<Character>();
-                if (off == null) return false;
-                hit = ExplosionRules.OnRocket(now, own, Context.NameOf(off));
+                Character target = view.GetComponent<Character>();
+                if (target == null) return false;
+                hit = ExplosionRules.OnRocket(now, own, Context.NameOf(target));
                 blocked = hit != null;
-                evidence = "a rocket crash on " + Context.NameOf(off);
+                evidence = "a rocket crash on " + Context.NameOf(target);
             }
             else
             {
@@ -930,15 +930,15 @@ namespace SummitWatch
         private static string NearestTo(Vector3 pos)
         {
             Character best = null;
-            float than = float.MaxValue;
+            float nearest = float.MaxValue;
             foreach (Character c in Character.AllCharacters)
             {
                 if (c == null || !c.IsPlayerControlled) continue;
                 float d = Vector3.Distance(c.Center, pos);
-                if (d < than) { than = d; best = c; }
+                if (d < nearest) { nearest = d; best = c; }
             }
             if (best == null) return "nobody";
-            return (best.IsLocal ? "you" : Context.NameOf(best)) + $" ({than:0} m)";
+            return (best.IsLocal ? "you" : Context.NameOf(best)) + $" ({nearest:0} m)";
         }
 
         private void ResetExplosions()
@@ -1916,10 +1916,10 @@ namespace SummitWatch
         /// queued in the room - the ones that replay when someone joins.
         public void ClearLag()
         {
-            int removed = 0, objectsRemoved = 0, buffers = 0;
+            int itemsRemoved = 0, objectsRemoved = 0, buffers = 0;
             bool host = IAmHost && PhotonNetwork.InRoom;
             var names = new Dictionary<string, int>();
-            try { if (PhotonNetwork.InRoom) ClearPiles(host, names, ref removed, ref objectsRemoved); }
+            try { if (PhotonNetwork.InRoom) ClearPiles(host, names, ref itemsRemoved, ref objectsRemoved); }
             catch (Exception e) { Plugin.LogOnce("ClearLag.Piles", e); }
             try { if (host) buffers = ClearSuspectBuffers(); }
             catch (Exception e) { Plugin.LogOnce("ClearLag.Buffers", e); }
@@ -1928,11 +1928,11 @@ namespace SummitWatch
             Resources.UnloadUnusedAssets();
             GC.Collect();
 
-            string part = LagReset.Summary(host, removed, objectsRemoved, buffers);
+            string summary = LagReset.Summary(host, itemsRemoved, objectsRemoved, buffers);
             string detail = string.Join(", ", names.OrderByDescending(kv => kv.Value)
                 .Select(kv => $"{kv.Value}x {kv.Key}"));
-            EvidenceLog.Line(part + (detail.Length > 0 ? " (" + detail + ")" : ""));
-            _toast.Show(part, Now);
+            EvidenceLog.Line(summary + (detail.Length > 0 ? " (" + detail + ")" : ""));
+            _toast.Show(summary, Now);
         }
 
         private void ClearPiles(bool host, Dictionary<string, int> removedNames, ref int items, ref int objects)
@@ -2980,10 +2980,10 @@ namespace SummitWatch
             if (e.Code != LobbyEventCode) return;
             try
             {
-                Photon.Realtime.Player sb = PhotonNetwork.CurrentRoom?.GetPlayer(e.Sender);
+                Photon.Realtime.Player sender = PhotonNetwork.CurrentRoom?.GetPlayer(e.Sender);
                 SwMessage m = SwMessages.Decode(e.CustomData);
-                if (sb == null || sb.IsLocal || m == null) return;
-                OnLobbyMessage(sb, m);
+                if (sender == null || sender.IsLocal || m == null) return;
+                OnLobbyMessage(sender, m);
             }
             catch (Exception ex) { Plugin.LogOnce("OnLobbyEvent", ex); }
         }

@@ -22,18 +22,18 @@ public sealed class FlightLock
     public bool Note(double now)
     {
         _flags.Add(now);
-        var now_locked = Count(now) >= _hits;
-        var started = now_locked && !_wasLocked;
-        _wasLocked = now_locked;
+        var nowLocked = Count(now) >= _hits;
+        var started = nowLocked && !_wasLocked;
+        _wasLocked = nowLocked;
         return started;
     }
 
     public bool Locked(double now, bool confirmed)
     {
-        var now_locked = Count(now) >= _hits;
-        if (!now_locked)
+        var nowLocked = Count(now) >= _hits;
+        if (!nowLocked)
             _wasLocked = false;
-        return confirmed || now_locked;
+        return confirmed || nowLocked;
     }
 
     public void Unlock()

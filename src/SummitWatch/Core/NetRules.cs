@@ -110,12 +110,12 @@ namespace SummitWatch.Core
         {
             if (KickImpossible(in f))
             {
-                string k = f.Method == RpcMethods.ForcePos && !(f.ForceMagnitude <= MaxKickForce)
+                string reason = f.Method == RpcMethods.ForcePos && !(f.ForceMagnitude <= MaxKickForce)
                     ? string.Format("kicked {0} with an impossible kick (force {1:0}, the game's strongest is about 30)", f.TargetName, f.ForceMagnitude)
                     : f.Method == RpcMethods.Fall && !(f.FallSeconds <= MaxKickFall)
                     ? string.Format("kicked {0} down for {1:0} s (a kick lasts 1 s)", f.TargetName, f.FallSeconds)
                     : string.Format("kicked {0} from {1:0} m away (a kick reaches 1 m)", f.TargetName, f.SenderDistance);
-                return new Hit("HugeForce", weight, k,
+                return new Hit("HugeForce", weight, reason,
                     string.Format("method={0} kick=true force={1:0.0} fall={2:0.0} distance={3:0.0}m",
                                   f.Method, f.ForceMagnitude, f.FallSeconds, f.SenderDistance), f.Time);
             }
@@ -187,7 +187,7 @@ namespace SummitWatch.Core
             if (f.Y < -400f || f.WasInInventory || f.WasEquipped || f.SourceNearby || f.IsMob || f.SettlingIn) return null;
             string how = f.InHands ? "went straight into their hands"
                        : f.InFront ? "appeared right in front of them" : "appeared next to them";
-            return new Hit("ItemSpawn", Signature(in f, weight),
+            return new Hit("ItemSpawn", SpawnWeight(in f, weight),
                 "a " + f.ItemName + " " + how + " from nowhere",
                 string.Format("item={0} distance={1:0.0}m y={2:0.0} front={3} hands={4}",
                               f.ItemName, f.NearestDistance, f.Y, f.InFront, f.InHands), f.Time);
@@ -226,7 +226,7 @@ namespace SummitWatch.Core
             return null;
         }
 
-        private static float Signature(in ItemSpawnFacts f, float weight)
+        private static float SpawnWeight(in ItemSpawnFacts f, float weight)
             => f.InHands ? System.Math.Max(weight, 0.5f)
                : f.InFront ? System.Math.Max(weight, 0.45f) : weight;
 
@@ -238,7 +238,7 @@ namespace SummitWatch.Core
                 || f.WasEquipped || f.IsMob || f.SettlingIn) return null;
             string body = f.InHands ? "straight into their hands"
                         : f.InFront ? "right in front of them" : "out of nothing";
-            return new Hit("ItemSpawn", Signature(in f, weight), "spawned a " + f.ItemName + " " + body,
+            return new Hit("ItemSpawn", SpawnWeight(in f, weight), "spawned a " + f.ItemName + " " + body,
                 string.Format("item={0} y={1:0.0} front={2} hands={3}", f.ItemName, f.Y, f.InFront, f.InHands),
                 f.Time, false);
         }

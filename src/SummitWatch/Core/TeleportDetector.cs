@@ -15,7 +15,7 @@ public sealed class TeleportDetector : ISampleDetector
     private float _x, _y, _z;
     // Kept after a suppressed jump, so the next report can say how many
     // were left out since the last one.
-    private int _since;
+    private int _unreported;
     private double _lastHit = double.NegativeInfinity;
 
     public TeleportDetector(float minDistance = 25f, float maxGap = 0.5f, float weight = 0.35f)
@@ -41,20 +41,20 @@ public sealed class TeleportDetector : ISampleDetector
         if (d <= _minDistance) return null;
 
         // Within a second of the last report, only count it.
-        if (s.Time - _lastHit < 1.0) { _since++; return null; }
+        if (s.Time - _lastHit < 1.0) { _unreported++; return null; }
 
-        string more = _since > 0 ? $" (+{_since} more since the last one)" : "";
-        string who = _since > 0 ? $" unreported={_since}" : "";
-        string evidence = $"distance={d:0.0}m gap={s.PacketGap:0.00}s{who}";
+        string more = _unreported > 0 ? $" (+{_unreported} more since the last one)" : "";
+        string unreported = _unreported > 0 ? $" unreported={_unreported}" : "";
+        string evidence = $"distance={d:0.0}m gap={s.PacketGap:0.00}s{unreported}";
         _lastHit = s.Time;
-        _since = 0;
+        _unreported = 0;
         return new Hit(Id, _weight, $"jumped {d:0} m in one update{more}", evidence, s.Time);
     }
 
     public void Reset()
     {
         _has = false;
-        _since = 0;
+        _unreported = 0;
         _lastHit = double.NegativeInfinity;
     }
 }

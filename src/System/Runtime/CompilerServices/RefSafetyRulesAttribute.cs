@@ -5,6 +5,6 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int a) { Version = a; }
+        public RefSafetyRulesAttribute(int version) { Version = version; }
     }
 }
