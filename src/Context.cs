@@ -374,7 +374,7 @@ internal static class Context
         float len = d.magnitude;
         if (len < 0.3f || len > 25f) return 0f;
         var dir = d / len;
-        int mask = (int)HelperFunctions.terrainMapMask;
+        int mask = HelperFunctions.terrainMapMask;
         if (!Physics.Raycast(a, dir, out var h1, len, mask, QueryTriggerInteraction.Ignore)) return 0f;
         if (!Physics.Raycast(b, -dir, out var h2, len, mask, QueryTriggerInteraction.Ignore)) return 0f;
         float gap = len - h1.distance - h2.distance;

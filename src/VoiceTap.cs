@@ -46,8 +46,7 @@ namespace SummitWatch
         {
             if (_link != null) _link.FloatFrameDecoded -= OnFrame;
             _link = null;
-            KeyValuePair<float[], long> tmp;
-            while (_frames.TryDequeue(out tmp)) { }
+            while (_frames.TryDequeue(out _)) { }
         }
 
         private void OnFrame(FrameOut<float> f)

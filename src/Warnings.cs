@@ -38,7 +38,7 @@ namespace SummitWatch
                 var opts = new RaiseEventOptions { Receivers = ReceiverGroup.Others };
                 PhotonNetwork.RaiseEvent(EventCode, text, opts, SendOptions.SendReliable);
             }
-            ShowInFeed(WarningText.SanitizeName((object)PhotonNetwork.LocalPlayer != null
+            ShowInFeed(WarningText.SanitizeName(PhotonNetwork.LocalPlayer != null
                 ? PhotonNetwork.LocalPlayer.NickName : null), text);
             EvidenceLog.Line("Warning sent (copied to clipboard): " + text);
         }

@@ -112,7 +112,7 @@ internal sealed class ProfileWindow
 
         GUILayout.Space(4f);
         GUILayout.BeginHorizontal();
-        GUI.enabled = (int)result.Band >= (int)Band.Watch && !r.Trusted;
+        GUI.enabled = result.Band >= Band.Watch && !r.Trusted;
         if (GUILayout.Button("Warn lobby", Styles.Button, GUILayout.Width(110f)))
         {
             Warnings.Send(r, result);

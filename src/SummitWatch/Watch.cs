@@ -1396,7 +1396,7 @@ namespace SummitWatch
                 _backpacks = FindObjectsByType<Backpack>(FindObjectsSortMode.None);
                 _statues = FindObjectsByType<Peak.ScoutStatue>(FindObjectsSortMode.None);
             }
-            uint pools = ItemCatalog.TryGet(name, out ItemCatalog.Entry entry, out bool _) && entry != null ? (uint)entry.Pools : 0u;
+            uint pools = ItemCatalog.TryGet(name, out ItemCatalog.Entry entry, out bool _) && entry != null ? entry.Pools : 0u;
             foreach (Spawner s in _spawners)
                 if (s != null && (s.transform.position - pos).sqrMagnitude <= 25f && Context.SpawnerFits(s, name, pools))
                     return true;
@@ -2519,7 +2519,7 @@ namespace SummitWatch
 
                 bool equipped = _equipped.TryGetValue(s.ViewId, out KeyValuePair<int, double> eq) && eq.Key == s.Actor;
                 bool known = ItemCatalog.TryGet(s.ItemName, out ItemCatalog.Entry entry, out bool produced);
-                uint pools = known ? (uint)entry.Pools : 0u;
+                uint pools = known ? entry.Pools : 0u;
                 Character holder = s.Item != null ? s.Item.holderCharacter : null;
                 bool inHands = holder != null && holder == r.Character ||
                     r.InventorySince.TryGetValue(s.ItemName, out double since) && since >= s.Time - 0.3 && since <= s.Time + 1.5;

@@ -53,7 +53,7 @@ namespace SummitWatch.Core
             while (_times.Count > 0 && s.Time - _times.Peek() > _window) _times.Dequeue();
             if (_times.Count >= _reversals)
             {
-                double span = s.Time - (double)_times.Peek();
+                double span = s.Time - _times.Peek();
                 int n = _times.Count;
                 _times.Clear();                          // or it re-fires on every later move
                 _quietUntil = s.Time + _cooldown;

@@ -42,8 +42,7 @@ public sealed class KnownMods
             var kind = line.Substring(0, colon).Trim();
             var name = line.Substring(colon + 1, eq - colon - 1).Trim();
             var mods = new List<string>();
-            var list = line.Substring(eq + 3);
-            foreach (var m in list.Split('|')) if (m.Trim().Length > 0) mods.Add(m.Trim());
+            foreach (var m in line.Substring(eq + 3).Split('|')) if (m.Trim().Length > 0) mods.Add(m.Trim());
             if (name.Length == 0 || mods.Count == 0) continue;
 
             if (kind == "cheat")
