@@ -624,7 +624,7 @@ namespace SummitWatch
                     string name = Records.TryGetValue(actor, out PlayerRecord ir)
                         ? ir.Name : WarningText.SanitizeName(PlayerOf(actor)?.NickName);
                     Contain(actor, name);
-                    SendLobby(new SwMessage(SwKind.KickNotice, actor, "", 2), null);
+                    SendLobby(new SwMessage(SwKind.KickNotice, actor, "", (byte)KickOutcome.Ignored), null);
                 }
                 if (now >= _nextRejoinCheck)
                 {
@@ -914,7 +914,7 @@ namespace SummitWatch
 
         private static bool IsCookingExplode(object state)
         {
-            try { return Convert.ToInt32(state) == 3; }
+            try { return Convert.ToInt32(state) == ExplosionRules.CookingExplodeState; }
             catch { return false; }
         }
 
@@ -1729,7 +1729,7 @@ namespace SummitWatch
             EvidenceLog.Line($"Kicked {name} (actor {actor}) by {by}: {why}");
             if (SwConfig.ToastsEnabled.Value) _toast.Show("kicked " + name, Now);
             SendLobby(new SwMessage(SwKind.KickNotice, actor,
-                by == "you" ? WarningText.SanitizeName(PhotonNetwork.LocalPlayer.NickName) : by, 1), null);
+                by == "you" ? WarningText.SanitizeName(PhotonNetwork.LocalPlayer.NickName) : by, (byte)KickOutcome.Kicked), null);
         }
 
         private void OnKickRequest(Photon.Realtime.Player sender, SwMessage m)
@@ -1783,7 +1783,7 @@ namespace SummitWatch
             if (!sender.IsMasterClient) return;
             string name = Records.TryGetValue(m.Target, out PlayerRecord r)
                 ? r.Name : WarningText.SanitizeName(PlayerOf(m.Target)?.NickName);
-            if (m.Outcome == 1)
+            if (m.Outcome == (byte)KickOutcome.Kicked)
             {
                 EvidenceLog.Line($"{name} was kicked by {m.Text}");
                 if (SwConfig.ToastsEnabled.Value) _toast.Show($"{name} was kicked by {m.Text}", Now);
@@ -1791,12 +1791,12 @@ namespace SummitWatch
                 NoteKicked(m.Target, PlayerOf(m.Target)?.UserId, name, m.Text);
                 return;
             }
-            if (m.Outcome == 3)
+            if (m.Outcome == (byte)KickOutcome.Unkicked)
             {
                 OnUnkickedNotice(m);
                 return;
             }
-            if (m.Outcome == 2 && !_kicks.IsContained(m.Target)) Contain(m.Target, name);
+            if (m.Outcome == (byte)KickOutcome.Ignored && !_kicks.IsContained(m.Target)) Contain(m.Target, name);
         }
 
         /// Contains somebody who stayed past a host kick, logged once.
@@ -2856,12 +2856,12 @@ namespace SummitWatch
             => PhotonNetwork.MasterClient == null ? int.MinValue : PhotonNetwork.MasterClient.ActorNumber;
 
         public bool KicksBlockedHere
-            => IAmHost ? SwConfig.NoKicking.Value : HostRulesFresh && LobbyRuleFlags.Has(_rules, 1);
+            => IAmHost ? SwConfig.NoKicking.Value : HostRulesFresh && LobbyRuleFlags.Has(_rules, LobbyRuleFlags.NoKicking);
 
         public bool ModKicksNeedApproval
-            => IAmHost ? SwConfig.ApproveModKicks.Value : HostRulesFresh && LobbyRuleFlags.Has(_rules, 2);
+            => IAmHost ? SwConfig.ApproveModKicks.Value : HostRulesFresh && LobbyRuleFlags.Has(_rules, LobbyRuleFlags.ApproveModKicks);
 
-        private bool HostRulesFresh => _rulesFrom == MasterActor && Now - _rulesAt <= 45;
+        private bool HostRulesFresh => _rulesFrom == MasterActor && Now - _rulesAt <= HostTrust.SilenceSeconds;
 
         public void SetNoKicking(bool on)
         {
@@ -3160,7 +3160,7 @@ namespace SummitWatch
                 EvidenceLog.Line($"Blacklist: removed {e.Name} (unkicked)");
             }
             string who = by == "you" ? WarningText.SanitizeName(PhotonNetwork.LocalPlayer.NickName) : by;
-            SendLobby(new SwMessage(SwKind.KickNotice, e.Actor, who, 3), null);
+            SendLobby(new SwMessage(SwKind.KickNotice, e.Actor, who, (byte)KickOutcome.Unkicked), null);
             EvidenceLog.Line($"{e.Name} unkicked by {by}: they can rejoin");
             if (SwConfig.ToastsEnabled.Value) _toast.Show($"{e.Name} unkicked: they can rejoin", Now);
         }

@@ -29,7 +29,7 @@ namespace SummitWatch.Core
             while (_active.Count > 0 && _active.Peek() < b.Time - _window) { _active.Dequeue(); }
 
             if (b.Time - _since < _window - 1e-9) { return null; }
-            double active = _active.Count * 0.02;
+            double active = _active.Count * VoiceAnalysis.BlockSeconds;
             if (active < _minActive * _window) { return null; }
 
             _active.Clear();

@@ -40,7 +40,7 @@ namespace SummitWatch.Core
                 db.Add(v.Db);
                 if (v.Active) { active++; }
             }
-            if (active * 0.02 < _minActive * _window) { return null; }
+            if (active * VoiceAnalysis.BlockSeconds < _minActive * _window) { return null; }
 
             // Depth is the spread between loud and quiet.
             db.Sort();

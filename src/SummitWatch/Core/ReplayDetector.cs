@@ -58,7 +58,7 @@ namespace SummitWatch.Core
             {
                 _run.Add(b.Db);
                 _quiet += 1;
-                if (_quiet * 0.02 >= SilenceGap)
+                if (_quiet * VoiceAnalysis.BlockSeconds >= SilenceGap)
                 {
                     hit = Close(b.Time) ?? hit;
                 }
@@ -81,7 +81,7 @@ namespace SummitWatch.Core
             _run.Clear();
             _quiet = 0;
 
-            double seconds = samples.Count * 0.02;
+            double seconds = samples.Count * VoiceAnalysis.BlockSeconds;
             if (seconds < _minSeconds || seconds > _maxSeconds) { return null; }
 
             float[] shape = Shape(samples);

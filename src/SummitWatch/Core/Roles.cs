@@ -99,7 +99,7 @@ namespace SummitWatch.Core
                 string[] parts = raw.Split('|');
                 int role;
                 if (parts.Length != 3 || !int.TryParse(parts[1], out role)) continue;
-                if (role != 1 && role != 2) continue;
+                if (role != (int)Role.Trusted && role != (int)Role.Bypass) continue;
                 list.Set(parts[0], parts[2], (Role)role);
             }
             return list;
