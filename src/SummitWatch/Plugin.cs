@@ -59,5 +59,5 @@ public class Plugin : BaseUnityPlugin
         }
     }
 
-    private static readonly System.Collections.Generic.HashSet<string> Logged = new();
+    private static readonly HashSet<string> Logged = new();
 }

@@ -899,7 +899,7 @@ namespace SummitWatch
             if (evidence != null && _explosionLog.Allow(sender.ActorNumber, now))
             {
                 EvidenceLog.Line($"Explosion: {evidence}" +
-                    (method == "RPC_Explode" & own ? "" : $" set off by {name}") + $", near {NearestTo(view.transform.position)}" +
+                    (method == "RPC_Explode" && own ? "" : $" set off by {name}") + $", near {NearestTo(view.transform.position)}" +
                     (blocked ? " (skipped on your screen)" : ""));
             }
 

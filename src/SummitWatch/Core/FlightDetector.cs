@@ -14,7 +14,7 @@ public sealed class FlightDetector : ISampleDetector
     private int _reported;
     private double _last = double.NaN;
     private const float LaunchSpeed = 10f;
-    private const double LaunchSeconds = 5f;
+    private const double LaunchSeconds = 5.0;
     private double _launchedUntil = double.NegativeInfinity;
 
     public FlightDetector(float minSeconds = 6f, float weight = 0.15f)

@@ -3,7 +3,6 @@ namespace SummitWatch.Core
     // Detects a runner with no hunger pressure over a long movement window.
     public sealed class HungerDetector : ISampleDetector
     {
-        // window, minRise, weight are constructor parameters
         private readonly float _window, _minRise, _weight;
 
         // min and start together define the current window. set together or both reset

@@ -2,7 +2,7 @@ namespace SummitWatch.Core
 {
     public enum IdVerdict
     {
-        Unknown,   // needs a fresh in-game reference fingerprint
+        Unknown,   // no user id reported
         Ok,
         Duplicate  // the ID is already alive on another object
     }
